@@ -166,7 +166,7 @@ namespace Eltevel
                     // Without a stored password nothing is dialed and the state is left as it was.
                     if (cred == null || String.IsNullOrEmpty(cred.Password))
                     {
-                        String.Format("Please save the username and password before attempting to connect {0}", Dialer.EntryName);
+                        this.ShowMessagebox(String.Format("Please save the username and password before attempting to connect {0}", Dialer.EntryName));
                     }
                     else
                     {
@@ -243,6 +243,11 @@ namespace Eltevel
                 this.RefreshState();
             }
         }
+        public TS_STATES GetState()
+        {
+            return this.State;
+        }
+
         public VirtualAdapter GetAdapter()
         {
             return this.Adapter;

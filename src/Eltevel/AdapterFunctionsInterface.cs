@@ -1,0 +1,7 @@
+namespace Eltevel
+{
+    interface AdapterFunctionsInterface
+    {
+        TS_STATES GetInterfaceState(VirtualAdapter adapter);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Eltevel
+{
+    public partial class LinMessageBox : Window
+    {
+        public LinMessageBox()
+        {
+            InitializeComponent();
+        }
+    }
+}
