@@ -96,6 +96,13 @@ namespace Eltevel.Tests
             this.Interface.Disconnect();
             Assert.Equal(TS_STATES.Disconnected, this.Interface.GetState());
             Assert.False(IsActive("saved"));
+
+            // Dialed again, the watcher must follow the new connection.
+            this.Interface.Dial();
+            TcpClient link = this.Accept(true);
+            WaitFor(() => this.Interface.GetState() == TS_STATES.Connected);
+            link.Close();
+            WaitFor(() => this.Interface.GetState() == TS_STATES.Disconnected);
         }
 
         [Fact]
@@ -131,6 +138,7 @@ namespace Eltevel.Tests
             Assert.False(this.Server.Pending());
             Assert.False(IsActive("unsaved"));
             Assert.Empty(this.States);
+            Assert.Contains("Primary [unsaved]: Please save the username and password before attempting to connect unsaved", InterfaceTests.ReadLog());
         }
     }
 }

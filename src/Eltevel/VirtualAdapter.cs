@@ -156,12 +156,11 @@ namespace Eltevel
         }
 
         /// <summary>
-        /// Uses the case-sensitive default hash while Equals ignores case, so "VPN" and "vpn"
-        /// compare equal but usually hash differently.
+        /// Ignores case, as Equals does, so "VPN" and "vpn" hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return EntryName.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(EntryName);
         }
     }
 }

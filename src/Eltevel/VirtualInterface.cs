@@ -166,7 +166,9 @@ namespace Eltevel
                     // Without a stored password nothing is dialed and the state is left as it was.
                     if (cred == null || String.IsNullOrEmpty(cred.Password))
                     {
-                        this.ShowMessagebox(String.Format("Please save the username and password before attempting to connect {0}", Dialer.EntryName));
+                        String message = String.Format("Please save the username and password before attempting to connect {0}", Dialer.EntryName);
+                        AppendToLog(LOG_TYPE.Info, message);
+                        this.ShowMessagebox(message);
                     }
                     else
                     {
@@ -180,6 +182,7 @@ namespace Eltevel
                 catch (DotRas.RasDialException ex)
                 {
                     Constants.AppendToLog(LOG_TYPE.Error, ex.ToString());
+                    this.RefreshState();
                 }
                 catch (DotRas.RasException e)
                 {
@@ -191,11 +194,15 @@ namespace Eltevel
                         AppendToLog(LOG_TYPE.Debug, "error:" + e.ErrorCode.ToString());
                     }
                     else
+                    {
                         AppendToLog(LOG_TYPE.Debug, "error:" + e.ErrorCode.ToString());
+                        this.RefreshState();
+                    }
                 }
                 catch(Exception ex)
                 {
                     AppendToLog(LOG_TYPE.Debug, "error:" + ex.ToString());
+                    this.RefreshState();
                 }
             }
         }
@@ -254,8 +261,9 @@ namespace Eltevel
         }
 
         /// <summary>
-        /// Runs on every state change and attaches the watcher the first time an active connection
-        /// is found. The watcher is never attached again while it still holds a handle.
+        /// Runs on every state change and attaches the watcher when an active connection is found.
+        /// The watcher is never attached again while it still holds a handle; watcherDisconnected
+        /// releases it when that connection ends.
         /// </summary>
         private void adapterStateChanged(Object sender, EventArgs e)
         {
@@ -313,6 +321,9 @@ namespace Eltevel
         private void watcherDisconnected(Object sender, DotRas.RasConnectionEventArgs e)
         {
             AppendToLog(LOG_TYPE.Info, "watcher:Disconnected");
+            this.Watcher.EnableRaisingEvents = false;
+            this.Watcher.Handle = null;
+            this.Adapter.SetHandle(null);
             this.SetState(TS_STATES.Disconnected);
         }
 
@@ -402,7 +413,7 @@ namespace Eltevel
         }
 
         /// <summary>
-        /// Returns the first IPv4 gateway whose ping does not throw, or an empty string if none
+        /// Returns the first IPv4 gateway that answers a ping, or an empty string if none
         /// qualifies.
         /// </summary>
         private String GetGatewayIPv4()
@@ -427,15 +438,18 @@ namespace Eltevel
         }
 
         /// <summary>
-        /// Any reply counts as reachable, including a timeout; only an exception gives false.
+        /// Only a successful reply counts as reachable; a timeout, another reply or an exception
+        /// gives false.
         /// </summary>
         private static bool IsPingIP(string strIP)
         {
             try
             {
-                Ping pingToIP = new Ping();
-                PingReply objPR = pingToIP.Send(strIP, 1000);
-                return true;
+                using (Ping pingToIP = new Ping())
+                {
+                    PingReply objPR = pingToIP.Send(strIP, 1000);
+                    return objPR.Status == IPStatus.Success;
+                }
             }
             catch
             {
