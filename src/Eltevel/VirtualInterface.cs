@@ -85,13 +85,12 @@ namespace Eltevel
             {
                 this.GenericInterface = this.InterfacesRAS;
 
-                String dialerPath = AppDomain.CurrentDomain.BaseDirectory;
                 Dialer = new DotRas.RasDialer();
                 // The timeout is in milliseconds, so 30000 gives a 30 second dial limit.
                 Dialer.Timeout = 30000;
                 // The phone book is read from the application folder, not from the system phone
                 // book.
-                Dialer.PhoneBookPath = dialerPath + "\\dialer.pbk";
+                Dialer.PhoneBookPath = AppDomain.CurrentDomain.BaseDirectory + "\\dialer.pbk";
                 Dialer.EntryName =  entryName;
                 Dialer.PhoneNumber = ipAddress;
                 Dialer.DialCompleted += dialCompleted;
@@ -281,14 +280,14 @@ namespace Eltevel
                             handle = connection.Handle;
                             // The handle is stored in the adapter too, so later changes reuse it
                             // without searching again.
-                            Watcher.Handle = (handle);
+                            Watcher.Handle = handle;
                             Adapter.SetHandle(handle);
                             Watcher.EnableRaisingEvents = true;
                         }
                     }
                     else
                     {
-                        this.Watcher.Handle = (handle);
+                        this.Watcher.Handle = handle;
                         this.Watcher.EnableRaisingEvents = true;
                     }
                 }
