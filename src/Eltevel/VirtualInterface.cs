@@ -418,13 +418,13 @@ namespace Eltevel
         private String GetGatewayIPv4()
         {
             String output = "";
-            foreach (NetworkInterface f in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (NetworkInterface netInterface in NetworkInterface.GetAllNetworkInterfaces())
             {
-                foreach (GatewayIPAddressInformation d in f.GetIPProperties().GatewayAddresses)
+                foreach (GatewayIPAddressInformation gateway in netInterface.GetIPProperties().GatewayAddresses)
                 {
-                    if (CheckIPv4(d.Address.ToString()) && IsPingIP(d.Address.ToString()))
+                    if (CheckIPv4(gateway.Address.ToString()) && IsPingIP(gateway.Address.ToString()))
                     {
-                        output = d.Address.ToString();
+                        output = gateway.Address.ToString();
                         break;
                     }
                 }
@@ -446,8 +446,8 @@ namespace Eltevel
             {
                 using (Ping pingToIP = new Ping())
                 {
-                    PingReply objPR = pingToIP.Send(strIP, 1000);
-                    return objPR.Status == IPStatus.Success;
+                    PingReply reply = pingToIP.Send(strIP, 1000);
+                    return reply.Status == IPStatus.Success;
                 }
             }
             catch
